@@ -9,7 +9,6 @@ using WelveNix.BLL;
 using BraraVik.Web;
 using BraraVik;
 using System.Data.Entity;
-using BraraVik.Log;
 using System.Reflection;
 using WelveNix.DBModel;
 using System.Web.Http.Controllers;
@@ -109,6 +108,23 @@ namespace WelveNix.WebAPI
             hr.msg = "成功";
 
             return hr;
+        }
+
+        public virtual HandlerResult<tModel> Get(long id)
+        {
+            var loginId = GetAuth();
+            if (loginId == null)
+            {
+                return ErrorMsg("未登录");
+            }
+            var method = modeType.GetMethod("FindByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+
+            using (var dbContext = new tDB())
+            {
+                hr.state = 1;
+                hr.rows = new List<tModel>() { method.Invoke(null, new object[] { id.ToString(), dbContext }) as tModel };
+                return hr;
+            }
         }
 
         public virtual HandlerResult<tModel> Post(tModel model)
@@ -434,6 +450,38 @@ namespace WelveNix.WebAPI
             }
         }
 
+
+        public virtual HandlerResult<tModel> Put(long id, tModel model)
+        {
+            var loginId = GetAuth();
+            if (loginId == null)
+            {
+                return ErrorMsg("未登录");
+            }
+            var findMethod = modeType.GetMethod("FindByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var method = modeType.GetMethod("UpdateAndFlush", BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+
+            using (var dbContext = new tDB())
+            {
+                var oldModel = findMethod.Invoke(null, new object[] { id.ToString(), dbContext }) as tModel;
+                if (oldModel == null)
+                {
+                    return ErrorMsg("记录不存在");
+                }
+                BeforeUpdate(this.RequestContext, hr, model, oldModel, dbContext);
+                if (hr.state == -1)
+                {
+                    return hr;
+                }
+
+                CopyObjectValues(model, oldModel);
+                method.Invoke(oldModel, new object[] { dbContext });
+
+                hr.state = 1;
+                hr.rows = new List<tModel>() { oldModel };
+                return hr;
+            }
+        }
 
         public virtual HandlerResult<tModel> Delete(long id)
         {

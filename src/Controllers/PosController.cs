@@ -13,7 +13,6 @@ using BraraVik;
 using WelveNix.DBModel.Record;
 using WelveNix.DBModel.Msg;
 using System.Net.Sockets;
-using BraraVik.Log4net;
 using Newtonsoft.Json;
 using System.Threading;
 using System.Media;
@@ -387,7 +386,7 @@ namespace WelveNix.WebAPI.Controllers
             string back = "成功";
             try
             {
-                var socket = new TcpClient("audio-relay.example", 8111);
+                var socket = new TcpClient(System.Configuration.ConfigurationManager.AppSettings["AudioHost"], 8111);
                 var stream = socket.GetStream();
                 Msg m = new Msg();
                 m.id = id;

@@ -578,7 +578,7 @@ namespace WelveNix.WebAPI.Controllers.Employee
                             hr.msg = "code不能为空";
                             return hr;
                         }
-                        string url = "https://api.weixin.qq.com/sns/jscode2session?";
+                        string url = ConfigurationManager.AppSettings["jscode2session"];
                         string appid = ConfigurationManager.AppSettings["appid"];
                         string secret = ConfigurationManager.AppSettings["secret"];
                         string requestUrl = url + "appid=" + appid + "&secret=" + secret + "&js_code=" + code + "&grant_type=authorization_code";
@@ -747,7 +747,7 @@ namespace WelveNix.WebAPI.Controllers.Employee
                         hr.msg = "验证码过期";
                         return hr;
                     }
-                    string url = "https://api.weixin.qq.com/sns/jscode2session?";
+                    string url = ConfigurationManager.AppSettings["jscode2session"];
                     string appid = ConfigurationManager.AppSettings["appid"];
                     string secret = ConfigurationManager.AppSettings["secret"];
                     string requestUrl = url + "appid=" + appid + "&secret=" + secret + "&js_code=" + code + "&grant_type=authorization_code";

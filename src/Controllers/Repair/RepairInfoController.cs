@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using BraraVik;
-using BraraVik.Log4net;
 using WelveNix.BLL;
 using WelveNix.DBModel;
 using WelveNix.DBModel.Repair;
