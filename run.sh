@@ -119,14 +119,11 @@ stop() {  # kill by the PIDs recorded under .run/ only
 
 check() {
   trap 'stop' EXIT
-  [ -d "$ROOT/tests" ] || { echo "run.sh: no tests/ folder yet"; exit 1; }
   start
   export WELVENIX_URL="$URL"
-  rc=0
-  projs=$(ls "$ROOT"/tests/*.sln "$ROOT"/tests/*.csproj 2>/dev/null | head -1)
-  [ -n "$projs" ] || projs=$(ls "$ROOT"/tests/*/*.csproj 2>/dev/null)
-  [ -n "$projs" ] || { echo "run.sh: no test project under tests/"; exit 1; }
-  for p in $projs; do dotnet test "$p" -nologo || rc=$?; done
+  dotnet test "$ROOT/tests/WelveNix.Tests" -nologo 2>&1 | tee "$RUN/tests.log"
+  rc=${PIPESTATUS[0]}
+  sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' "$RUN/tests.log"
   exit "$rc"
 }
 
