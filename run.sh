@@ -5,8 +5,8 @@ set -uo pipefail
 ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 RUN="$ROOT/.run"
 PGBIN=/usr/lib/postgresql/15/bin
-PGDATA="$RUN/pgdata"
-PGRUN="$RUN/pg"          # socket + log, owned by postgres
+PGDATA=/tmp/welvenix-pg/data   # outside the checkout, which user postgres may not be able to reach
+PGRUN=/tmp/welvenix-pg/run     # socket + log, owned by postgres
 URL="http://127.0.0.1:8080/"
 
 die() { echo "run.sh: $*" >&2; exit 1; }
@@ -23,8 +23,7 @@ wait_port() {  # wait_port PORT NAME PIDFILE
 }
 
 start_pg() {
-  as_pg test -x "$RUN" || die "user postgres cannot reach $RUN (parent folders need o+x)"
-  mkdir -p "$PGDATA" "$PGRUN" && chown postgres:postgres "$PGDATA" "$PGRUN" && chmod 700 "$PGDATA"
+  mkdir -p "$PGDATA" "$PGRUN" && chown postgres:postgres /tmp/welvenix-pg "$PGDATA" "$PGRUN" && chmod 700 "$PGDATA"
   if [ ! -f "$PGDATA/PG_VERSION" ]; then
     as_pg "$PGBIN/initdb" -D "$PGDATA" -U postgres -E UTF8 --locale=C.UTF-8 \
       --auth-local=trust --auth-host=scram-sha-256 >"$RUN/initdb.log" 2>&1 || die "initdb failed; see $RUN/initdb.log"
