@@ -36,8 +36,7 @@ CREATE TABLE "EmployeeRole" (
 );
 
 CREATE TABLE "SubAccountType" (
-    "SubAccountTypeId" bigserial PRIMARY KEY,
-    "SubAccountTypeName" text
+    "SubAccountTypeId" bigserial PRIMARY KEY
 );
 
 CREATE TABLE "OAuthUser" (

@@ -150,13 +150,13 @@ namespace WelveNix.Tests
         public void SubAccountsAddListGetUpdateDelete()
         {
             long me = Server.NewEmployee(Server.NewOrganize());
-            long type = Server.Insert("SubAccountType", "SubAccountTypeId", new { SubAccountTypeName = "父母" });
+            long type = (long)Server.Sql("INSERT INTO \"SubAccountType\" DEFAULT VALUES RETURNING \"SubAccountTypeId\"");
             string login = Server.Login(me), mobile = Server.NewMobile(), mobile2 = Server.NewMobile();
             Assert.Equal(1, (int)Post("AddSubAccount?RealName=亲友&mobile=" + mobile + "&SubAccountTypeId=" + type, login)["state"]);
             var row = Post("SubAccountList", login)["data"].Single();
             long sub = (long)row["EmployeeInfoId"];
             Assert.Equal(mobile, (string)row["Mobile"]);
-            Assert.Equal("父母", (string)row["relAccount"]["SubAccountTypeName"]);
+            Assert.Equal(type, (long)row["relAccount"]["SubAccountTypeId"]);
             Assert.Equal(1, (int)Post("UpdateSubAccount?Id=" + sub + "&RealName=新名&mobile=" + mobile2 + "&SubAccountTypeId=" + type, login)["state"]);
             Assert.Equal("新名", (string)Server.Call("GET", "EmployeeInfo/GetSubAccount?Id=" + sub, null, login)["data"]["RealName"]);
             Assert.Equal(mobile2, Column(sub, "LoginName"));

@@ -19,6 +19,5 @@ namespace WelveNix.DBModel.Employee
     {
         [Key]
         public long? SubAccountTypeId { get; set; }
-        public string SubAccountTypeName { get; set; }
     }
 }
