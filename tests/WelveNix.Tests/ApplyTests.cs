@@ -8,12 +8,6 @@ namespace WelveNix.Tests
 {
     public class ApplyTests
     {
-        static void Is(JObject r, int state, string msg)
-        {
-            Assert.Equal(msg, (string)r["msg"]);
-            Assert.Equal(state, (int)r["state"]);
-        }
-
         static object Msg(long to) => Sql("SELECT concat_ws('|',\"MsgContent\",\"MsgLink\") FROM \"MsgInfo\" WHERE \"ToId\"=@p0", to);
 
         static JObject Audit(string c, long id, string who) => Post(c + "/AuditApply?id=" + id + "&stateid=1", null, who);

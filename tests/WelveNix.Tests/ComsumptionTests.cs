@@ -11,12 +11,6 @@ namespace WelveNix.Tests
 {
     public class ComsumptionTests
     {
-        static void Is(JObject r, int state, string msg)
-        {
-            Assert.Equal(msg, (string)r["msg"]);
-            Assert.Equal(state, (int)r["state"]);
-        }
-
         const string None = "00:00-00:00";
 
         // lunch (wu) holds now, zao and wan never match
@@ -37,7 +31,6 @@ namespace WelveNix.Tests
 
         static JObject Eat(string cookie, long canteen, int temp = 0) => Post("CostRecord/Comsumption?OrganizeId=" + canteen + "&TempPerson=" + temp, null, cookie);
 
-        static object Col(string table, string col, long relId) => Sql("SELECT \"" + col + "\" FROM \"" + table + "\" WHERE \"RelId\"=@p0", relId);
 
         static void Heard(long canteen, string msg)
         {
@@ -58,9 +51,9 @@ namespace WelveNix.Tests
             Assert.Equal(0, (int)ask["state"]);
             Assert.Equal(2, (int)ask["data"]);
             Is(Eat(cookie, canteen, 2), 1, "已扣除3.00点，账户剩余7.00点。");
-            Assert.Equal(7m, Col("EmployeeBalance", "Point", bal));
-            Assert.Equal(0m, Col("RechargeRecord", "PointBalance", a));
-            Assert.Equal(4m, Col("RechargeRecord", "PointBalance", b));
+            Assert.Equal(7m, Column("EmployeeBalance", "Point", "RelId", bal));
+            Assert.Equal(0m, Column("RechargeRecord", "PointBalance", "RelId", a));
+            Assert.Equal(4m, Column("RechargeRecord", "PointBalance", "RelId", b));
             Assert.Equal("1|" + canteen + "|3.00|6.00|7.00|0.00|" + user, Sql("SELECT concat_ws('|',\"CostTypeId\",\"OrganizeId\",\"Point\",\"ExtraPoint\",\"PointBalance\",\"Amount\",\"EmployeeInfoId\",\"SubAccountId\") FROM \"CostRecord\" WHERE \"EmployeeInfoId\"=@p0", user));
             Assert.Equal("您消费3.00点，剩余7.00点。", Sql("SELECT \"MsgContent\" FROM \"MsgInfo\" m JOIN \"CostRecord\" c ON m.\"MsgLink\"=c.\"RelId\"::text WHERE \"ToId\"=@p0", user));
             Heard(canteen, "hui4 yuan2带2位客人");
@@ -76,8 +69,8 @@ namespace WelveNix.Tests
             long batch = Insert("RechargeRecord", "RelId", new { EmployeeInfoId = main, PointBalance = 6m, AddTime = DateTime.Now });
             string cookie = Login(sub);
             Is(Eat(cookie, canteen), 1, "已扣除3.00点，账户剩余7.00点。");
-            Assert.Equal(7m, Col("EmployeeBalance", "Point", bal));
-            Assert.Equal(3m, Col("RechargeRecord", "PointBalance", batch));
+            Assert.Equal(7m, Column("EmployeeBalance", "Point", "RelId", bal));
+            Assert.Equal(3m, Column("RechargeRecord", "PointBalance", "RelId", batch));
             Assert.Equal("1|3.00|7.00|" + sub, Sql("SELECT concat_ws('|',\"CostTypeId\",\"Point\",\"PointBalance\",\"SubAccountId\") FROM \"CostRecord\" WHERE \"EmployeeInfoId\"=@p0", main));
             Assert.Equal("您消费3.00点，剩余7.00点。", Sql("SELECT \"MsgContent\" FROM \"MsgInfo\" WHERE \"ToId\"=@p0", sub));
             Heard(canteen, "zhu3的亲友");

@@ -12,10 +12,9 @@ namespace WelveNix.Tests
             return Server.Post("EmployeeInfo/" + action, null, login);
         }
 
-        static string Column(long id, string column = "OrganizeName")
-        {
-            return (string)Server.Sql("SELECT \"" + column + "\" FROM \"" + (column == "OrganizeName" ? "OrganizeInfo\" WHERE \"OrganizeId" : "EmployeeInfo\" WHERE \"EmployeeInfoId") + "\"=@p0", id);
-        }
+        static string OrganizeName(long id) => (string)Server.Column("OrganizeInfo", "OrganizeName", "OrganizeId", id);
+
+        static string Employee(long id, string column) => (string)Server.Column("EmployeeInfo", column, "EmployeeInfoId", id);
 
         static void Cost(long owner, decimal point, long org, long type = 1, int monthsAgo = 0)
         {
@@ -72,8 +71,8 @@ namespace WelveNix.Tests
             var data = Post("Employee", Server.Login(me))["data"];
             Assert.Equal(mobile, (string)data["Mobile"]);
             Assert.Equal("会员" + mobile, (string)data["RealName"]);
-            Assert.Equal(Column(org), (string)data["OrganizeName"]);
-            Assert.Equal(Column(parentOrg), (string)data["SubOrganizeName"]);
+            Assert.Equal(OrganizeName(org), (string)data["OrganizeName"]);
+            Assert.Equal(OrganizeName(parentOrg), (string)data["SubOrganizeName"]);
             Assert.Equal("职员", (string)data["EmployeeRoleName"]);
             Assert.Equal("3.50", (string)data["BalancePoint"]);
         }
@@ -108,7 +107,7 @@ namespace WelveNix.Tests
             var page1 = Post("CostInfo?CostType=1&PageIndex=1", login);
             Assert.Equal(2, (int)page1["total"]);
             Assert.Equal(11m, (decimal)page1["data"][0]["Point"]);
-            Assert.Equal(Column(org), (string)page1["data"][0]["MachineName"]);
+            Assert.Equal(OrganizeName(org), (string)page1["data"][0]["MachineName"]);
             Assert.Equal(1m, (decimal)Post("CostInfo?CostType=1&PageIndex=2", login)["data"].Single()["Point"]);
             Assert.Equal(99m, (decimal)Post("CostInfo?CostType=2&PageIndex=1", login)["data"].Single()["Point"]);
         }
@@ -124,7 +123,7 @@ namespace WelveNix.Tests
             string login = Server.Login(me);
             var page1 = Post("RechargeInfo?PageIndex=1", login);
             Assert.Equal(2, (int)page1["total"]);
-            Assert.Equal(Column(org), (string)page1["data"][0]["MachineName"]);
+            Assert.Equal(OrganizeName(org), (string)page1["data"][0]["MachineName"]);
             Assert.Equal(1m, (decimal)Post("RechargeInfo?PageIndex=2", login)["data"].Single()["Point"]);
         }
 
@@ -159,7 +158,7 @@ namespace WelveNix.Tests
             Assert.Equal(type, (long)row["relAccount"]["SubAccountTypeId"]);
             Assert.Equal(1, (int)Post("UpdateSubAccount?Id=" + sub + "&RealName=新名&mobile=" + mobile2 + "&SubAccountTypeId=" + type, login)["state"]);
             Assert.Equal("新名", (string)Server.Call("GET", "EmployeeInfo/GetSubAccount?Id=" + sub, null, login)["data"]["RealName"]);
-            Assert.Equal(mobile2, Column(sub, "LoginName"));
+            Assert.Equal(mobile2, Employee(sub, "LoginName"));
             Assert.Equal(1, (int)Post("DelSubAccount?Id=" + sub, login)["state"]);
             Assert.Empty(Post("SubAccountList", login)["data"]);
         }
@@ -174,8 +173,8 @@ namespace WelveNix.Tests
             string other = "Id=" + Server.NewEmployee(org, parentId: consumer2);
             Refused(Post("AddSubAccount?RealName=" + free, login), "请填写亲友姓名");
             Refused(Post("AddSubAccount?RealName=a&SubAccountTypeId=1&mobile=", login), "请填写亲友手机号");
-            Refused(Post("AddSubAccount?RealName=a&SubAccountTypeId=1&mobile=" + Column(sub, "Mobile"), login), "手机号已存在，请重新输入");
-            Refused(Post("UpdateSubAccount?Id=" + sub + "&RealName=a&SubAccountTypeId=1&mobile=" + Column(me, "Mobile"), login), "手机号已存在，请重新输入");
+            Refused(Post("AddSubAccount?RealName=a&SubAccountTypeId=1&mobile=" + Employee(sub, "Mobile"), login), "手机号已存在，请重新输入");
+            Refused(Post("UpdateSubAccount?Id=" + sub + "&RealName=a&SubAccountTypeId=1&mobile=" + Employee(me, "Mobile"), login), "手机号已存在，请重新输入");
             Refused(Post("UpdateSubAccount?RealName=a&" + other + free, login), "账号不存在");
             Refused(Post("DelSubAccount?" + other, login), "账号不存在");
             foreach (long member in new[] { sub, consumer2 })

@@ -9,12 +9,6 @@ namespace WelveNix.Tests
 {
     public class LoginTests
     {
-        static void Is(JObject r, int state, string msg)
-        {
-            Assert.Equal(msg, (string)r["msg"]);
-            Assert.Equal(state, (int)r["state"]);
-        }
-
         static string Code() => "c" + Guid.NewGuid().ToString("N");
 
         [Fact]

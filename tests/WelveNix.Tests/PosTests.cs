@@ -12,15 +12,7 @@ namespace WelveNix.Tests
 {
     public class PosTests
     {
-        static void Is(JObject r, int state, string msg)
-        {
-            Assert.Equal(msg, (string)r["Msg"]);
-            Assert.Equal(state, (int)r["State"]);
-        }
-
         static string Ms(double minutes = 0) => DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeMilliseconds().ToString();
-
-        static object Col(string table, string col, string key, long id) => Sql("SELECT \"" + col + "\" FROM \"" + table + "\" WHERE \"" + key + "\"=@p0", id);
 
         [Fact]
         public void LogInPosChecksSignedPasswordRoleAndDevice()
@@ -61,14 +53,14 @@ namespace WelveNix.Tests
             JObject pay(string money, string t, long u = 0) => Post("Pos/PayPos", new { money, posId = pos.ToString(), userid = (u > 0 ? u : user).ToString(), time = t });
             var r = pay("27", time);
             Is(r, 0, "收款成功");
-            string orgName = (string)Col("OrganizeInfo", "OrganizeName", "OrganizeId", posOrg);
+            string orgName = (string)Column("OrganizeInfo", "OrganizeName", "OrganizeId", posOrg);
             Assert.Equal(orgName, (string)r["Data"]["OrgName"]);
-            Assert.Equal(0m, Col("RechargeRecord", "PointBalance", "RelId", a));
-            Assert.Equal(17m, Col("RechargeRecord", "PointBalance", "RelId", b));
-            Assert.Equal(50m, Col("RechargeRecord", "PointBalance", "RelId", now));
-            Assert.Equal(87m, Col("EmployeeBalance", "Point", "RelId", bal));
+            Assert.Equal(0m, Column("RechargeRecord", "PointBalance", "RelId", a));
+            Assert.Equal(17m, Column("RechargeRecord", "PointBalance", "RelId", b));
+            Assert.Equal(50m, Column("RechargeRecord", "PointBalance", "RelId", now));
+            Assert.Equal(87m, Column("EmployeeBalance", "Point", "RelId", bal));
             Assert.Equal("2|" + pos + "|" + posOrg + "|13.00|27.00|87.00|" + time, Sql("SELECT concat_ws('|',\"CostTypeId\",\"PosId\",\"OrganizeId\",\"Point\",\"Amount\",\"PointBalance\",\"SignTime\") FROM \"CostRecord\" WHERE \"EmployeeInfoId\"=@p0", user));
-            Assert.Equal("你于" + orgName + "消费13.00点，账户剩余87.00点。", Col("MsgInfo", "MsgContent", "ToId", user));
+            Assert.Equal("你于" + orgName + "消费13.00点，账户剩余87.00点。", Column("MsgInfo", "MsgContent", "ToId", user));
             Is(pay("1", time), -1, "二维码已使用，请刷新");
             Is(pay("1", Ms(-6)), -1, "二维码已过期，请重新尝试！");
             Is(pay("55", Ms()), -1, "扣款失败，余额不足！");
@@ -92,7 +84,7 @@ namespace WelveNix.Tests
             var rows = (JArray)r["Data"];
             Assert.Equal(15, rows.Count);
             Assert.Equal("16.00", (string)rows[0]["money"]);
-            Assert.Equal(Col("OrganizeInfo", "OrganizeName", "OrganizeId", org), (string)rows[0]["org"]);
+            Assert.Equal(Column("OrganizeInfo", "OrganizeName", "OrganizeId", org), (string)rows[0]["org"]);
             Is(Post("Pos/PosLog", new { }), -1, "参数错误！");
         }
 

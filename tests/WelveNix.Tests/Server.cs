@@ -59,6 +59,19 @@ namespace WelveNix.Tests
             }
         }
 
+        /// <summary>Asserts a result's state and message (HandlerResult's state/msg or JsonResult's State/Msg).</summary>
+        public static void Is(JObject result, int state, string msg)
+        {
+            Xunit.Assert.Equal(msg, (string)(result["msg"] ?? result["Msg"]));
+            Xunit.Assert.Equal(state, (int)(result["state"] ?? result["State"]));
+        }
+
+        /// <summary>One column of the row whose key column equals id.</summary>
+        public static object Column(string table, string column, string key, long id)
+        {
+            return Sql("SELECT \"" + column + "\" FROM \"" + table + "\" WHERE \"" + key + "\"=@p0", id);
+        }
+
         /// <summary>Inserts a row and returns its key.</summary>
         public static long Insert(string table, string key, object row)
         {
