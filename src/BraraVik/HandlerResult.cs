@@ -39,7 +39,7 @@ namespace BraraVik
         /// <summary>
         /// 返回数据源
         /// </summary>
-        public object data { get; set; }
+        public object data { get { return GetValueFromList("data"); } set { list["data"] = value; } }
 
         /// <summary>
         /// 记录总数

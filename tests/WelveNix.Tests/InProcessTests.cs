@@ -31,12 +31,13 @@ namespace WelveNix.Tests
         [Fact]
         public void HandlerResultRoundTripsJsonAndXml()
         {
-            var hr = new Result { state = -1, msg = "失败", total = 7, rows = new List<EmployeeAddress> { new EmployeeAddress { RelId = 3, UserName = "张", IsDefault = true } } };
+            var hr = new Result { state = -1, msg = "失败", data = "数据", total = 7, rows = new List<EmployeeAddress> { new EmployeeAddress { RelId = 3, UserName = "张", IsDefault = true } } };
             foreach (var back in new[] { Result.FromJson(hr.ToJson()), Result.FromXml(hr.ToXml()) })
             {
                 Assert.Equal(-1, back.state);
                 Assert.Equal("失败", back.msg);
                 Assert.Equal(7, back.total);
+                Assert.Equal("数据", back.data);
                 Assert.Equal(3L, back.rows[0].RelId);
                 Assert.Equal("张", back.rows[0].UserName);
                 Assert.True(back.rows[0].IsDefault);
