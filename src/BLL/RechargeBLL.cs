@@ -32,7 +32,7 @@ namespace WelveNix.BLL
                 var user = EmployeeInfo.SearchOne(new EmployeeInfoSC { EmployeeInfoIdArr = new long?[] { apply.ApplyId } }, db);
                 decimal? point = apply.Amount / user.MPOrganizeId.ExchangeRate;
                 new RechargeRecord { EmployeeInfoId = apply.ApplyId, Point = point, PointBalance = point, AddTime = DateTime.Now }.Create(db);
-                var balance = db.EmployeeBalance.FirstOrDefault(s => s.EmployeeInfoId == apply.ApplyId);
+                var balance = db.EmployeeBalance.OrderByDescending(s => s.RelId).FirstOrDefault(s => s.EmployeeInfoId == apply.ApplyId);
                 if (balance == null)
                 {
                     balance = new EmployeeBalance { EmployeeInfoId = apply.ApplyId, Point = 0 };

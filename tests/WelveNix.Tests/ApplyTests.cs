@@ -28,9 +28,14 @@ namespace WelveNix.Tests
             long theirs = (long)Post("RechargeApply/Post", new { Amount = 30 }, Login(other))["rows"][0]["RelId"];
             string link = "/pages/person/chongzhi/ApplyList/czdetail?relid=" + id;
             Assert.Equal("会员" + m + "申请充值100元待审核!|" + link, Msg(local));
-            var g = Call("GET", "RechargeApply/Get/" + id, null, me)["data"];
-            Assert.Equal("50.00", (string)g["point"]);
-            Assert.Equal("会员" + m, (string)g["RealName"]);
+            foreach (string who in new[] { me, boss })
+            {
+                var g = Call("GET", "RechargeApply/Get/" + id, null, who)["data"];
+                Assert.Equal("50.00", (string)g["point"]);
+                Assert.Equal("会员" + m, (string)g["RealName"]);
+            }
+            Is(Call("GET", "RechargeApply/Get/" + id, null, Login(other)), -1, "网络错误");
+            Assert.Contains(id, Ids(Post("api/RechargeApply/List", new { }, Login(local)), "RelId"));
             var list = Post("api/RechargeApply/List", new { }, boss);
             Assert.Contains(id, Ids(list, "RelId"));
             Assert.DoesNotContain(theirs, Ids(list, "RelId"));
@@ -44,8 +49,8 @@ namespace WelveNix.Tests
             Assert.Equal(staff, Sql("SELECT \"AuditorId\" FROM \"RechargeApply\" WHERE \"RelId\"=@p0 AND \"AuditStateId\"=1", id));
             Is(Audit("RechargeApply", id, boss), -1, "已审核");
             Is(Audit("RechargeApply", -1, boss), -1, "网络错误");
-            Is(Audit("RechargeApply", theirs, boss), 1, "审核成功");
-            Assert.Equal(15m, Sql("SELECT \"Point\" FROM \"EmployeeBalance\" WHERE \"EmployeeInfoId\"=@p0", other));
+            Is(Audit("RechargeApply", theirs, boss), -1, "网络错误");
+            Assert.Null(Sql("SELECT \"Point\" FROM \"EmployeeBalance\" WHERE \"EmployeeInfoId\"=@p0", other));
         }
 
         [Fact]
@@ -63,6 +68,8 @@ namespace WelveNix.Tests
             string m = NewMobile();
             long org = NewOrganize(), canteen = NewOrganize(), staff = NewEmployee(org, 4), user = NewEmployee(org, 1, m), other = NewEmployee(NewOrganize());
             long bal = Insert("EmployeeBalance", "RelId", new { EmployeeInfoId = user, Point = 1m });
+            Insert("EmployeeBalance", "RelId", new { EmployeeInfoId = other, Point = 1m });
+            object Window() => Sql("SELECT concat_ws('|',\"TempBeginTime\",\"TempEndTime\",\"TempPerson\",\"OrganizeId\") FROM \"EmployeeBalance\" WHERE \"RelId\"=@p0", bal);
             string me = Login(user), boss = Login(staff);
             var apply = new { ApplyReason = "客人", ApplyPerson = 3, ApplyBeginTime = "2030-01-02 00:00:00", ApplyEndTime = "2030-01-04 00:00:00", OrganizeId = canteen };
             var r = Post("TempApply/Post", apply, me);
@@ -77,10 +84,14 @@ namespace WelveNix.Tests
             Assert.Equal(new[] { id }, Ids(Post("api/TempApply/List", new { }, me), "TempApplyId"));
             Is(Audit("TempApply", id, me), -1, "没有操作权限");
             Is(Audit("TempApply", id, boss), 1, "操作成功");
-            Assert.Equal("2030-01-02 00:00:00|2030-01-04 00:00:00|3|" + canteen, Sql("SELECT concat_ws('|',\"TempBeginTime\",\"TempEndTime\",\"TempPerson\",\"OrganizeId\") FROM \"EmployeeBalance\" WHERE \"RelId\"=@p0", bal));
+            string window = "2030-01-02 00:00:00|2030-01-04 00:00:00|3|" + canteen;
+            Assert.Equal(window, Window());
             Assert.Equal("您的加餐申请已通过|" + link, Msg(user));
             Assert.Equal(staff, Sql("SELECT \"AuditorId\" FROM \"TempApply\" WHERE \"TempApplyId\"=@p0 AND \"AuditStateId\"=1", id));
             Is(Audit("TempApply", id, boss), -1, "已审核");
+            long no = (long)Post("TempApply/Post", new { ApplyReason = "r", ApplyPerson = 5, ApplyBeginTime = "2031-01-02", ApplyEndTime = "2031-01-04" }, me)["rows"][0]["TempApplyId"];
+            Is(Post("TempApply/AuditApply?id=" + no + "&stateid=2", null, boss), 1, "操作成功");
+            Assert.Equal(window, Window());
             Is(Audit("TempApply", -1, boss), -1, "网络错误");
             Is(Audit("TempApply", theirs, boss), -1, "网络错误");
         }

@@ -28,7 +28,8 @@ namespace WelveNix.WebAPI.Controllers.Record
         /// <returns></returns>
         public override HandlerResult<RechargeApply> Get(long id)
         {
-            if (GetAuth() == null)
+            long? EmployeeInfoId = GetAuth();
+            if (EmployeeInfoId == null)
             {
                 hr.msg = "请登录!";
                 hr.state = -1;
@@ -37,6 +38,12 @@ namespace WelveNix.WebAPI.Controllers.Record
             using (WelveNixDB dbContext = new WelveNixDB())
             {
                 var m= dbContext.RechargeApply.Where(s => s.RelId == id).FirstOrDefault();
+                if (m == null || (m.ApplyId != EmployeeInfoId && !IsManagerOf(EmployeeInfoId, m.ApplyId, dbContext)))
+                {
+                    hr.state = -1;
+                    hr.msg = "网络错误";
+                    return hr;
+                }
                 var em=EmployeeInfo.SearchOne(new EmployeeInfoSC() { EmployeeInfoIdArr = new long?[] { m.ApplyId } }, dbContext);
                 string point = Convert.ToDouble(m.Amount / em.MPOrganizeId.ExchangeRate).ToString("f2");
                 hr.data = new
@@ -83,7 +90,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                     }
                     else
                     {
-                        Oid = new List<long?>();
+                        Oid = new List<long?>() { o.OrganizeId };
                         GetOrganizeId(o.OrganizeId, dbContext);
                         sc.ApplyIdArr = dbContext.EmployeeInfo.Where(s => Oid.Contains(s.OrganizeId) && s.DeleteTime == null).Select(s => s.EmployeeInfoId).ToArray();
                     }
@@ -114,6 +121,21 @@ namespace WelveNix.WebAPI.Controllers.Record
                 Oid.Add(m);
                 GetOrganizeId(m, db);
             }
+        }
+
+        /// <summary>
+        /// 是否为申请人所在组织或其上级组织的审核人员(角色5)
+        /// </summary>
+        private bool IsManagerOf(long? EmployeeInfoId, long? ApplyId, WelveNixDB db)
+        {
+            var o = db.EmployeeInfo.Where(s => s.EmployeeInfoId == EmployeeInfoId && s.DeleteTime == null).FirstOrDefault();
+            if (o.EmployeeRoleId != 5)
+            {
+                return false;
+            }
+            Oid = new List<long?>() { o.OrganizeId };
+            GetOrganizeId(o.OrganizeId, db);
+            return db.EmployeeInfo.Count(s => s.EmployeeInfoId == ApplyId && Oid.Contains(s.OrganizeId)) > 0;
         }
         /// <summary>
         ///create 
@@ -157,6 +179,10 @@ namespace WelveNix.WebAPI.Controllers.Record
                     model.AddTime = DateTime.Now;
                     model.AuditStateId = 0;
                     hr = base.Post(model);
+                    if (hr.state != 1)
+                    {
+                        return hr;
+                    }
                     var ss = dbContext.EmployeeInfo.Where(s => s.OrganizeId == user.OrganizeId && s.EmployeeRoleId == (long)5).ToList();
                     foreach (var s in ss)
                     {
@@ -223,7 +249,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                         return hr;
                     }
                     var user = dbContext.RechargeApply.Where(s => s.RelId == id).FirstOrDefault();
-                    if (user == null)
+                    if (user == null || !IsManagerOf(EmployeeInfoId, user.ApplyId, dbContext))
                     {
                         hr.state = -1;
                         hr.msg = "网络错误";
@@ -233,6 +259,10 @@ namespace WelveNix.WebAPI.Controllers.Record
                     RechargeBLL.PassAudit(m, dbContext, user.RelId, stateid, EmployeeInfoId); 
                     hr.state = m.State;
                     hr.msg = m.Msg;
+                    if (hr.state != 1)
+                    {
+                        return hr;
+                    }
                     MsgInfo ms = new MsgInfo();
                     ms.AddTime = DateTime.Now;
                     ms.IsRead = false;

@@ -96,6 +96,10 @@ namespace WelveNix.WebAPI.Controllers.Record
             model.ApplyId = EmployeeInfoId;
             model.AuditStateId = 0;
             hr=base.Post(model);
+            if (hr.state != 1)
+            {
+                return hr;
+            }
 
             using (WelveNix.DBModel.WelveNixDB db = new WelveNixDB())
             {
@@ -150,7 +154,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                 }
 
                 TempApply model = db.TempApply.Where(s => s.TempApplyId == id).FirstOrDefault();
-                if (model == null)
+                if (model == null || db.EmployeeInfo.Count(s => s.EmployeeInfoId == model.ApplyId && s.OrganizeId == user.OrganizeId) == 0)
                 {
                     hr.state = -1;
                     hr.msg = "网络错误";
@@ -164,7 +168,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                     return hr;
                 }
 
-                var EmployeeBalance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == model.ApplyId).FirstOrDefault();
+                var EmployeeBalance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == model.ApplyId).OrderByDescending(s => s.RelId).FirstOrDefault();
                 if (EmployeeBalance == null)
                 {
                     hr.state = -1;
@@ -176,11 +180,14 @@ namespace WelveNix.WebAPI.Controllers.Record
                 model.AuditorId = EmployeeInfoId;
                 model.UpdateAndFlush(db);
 
-                EmployeeBalance.TempBeginTime = model.ApplyBeginTime;
-                EmployeeBalance.TempEndTime = model.ApplyEndTime;
-                EmployeeBalance.TempPerson = model.ApplyPerson;
-                EmployeeBalance.OrganizeId = model.OrganizeId;
-                EmployeeBalance.UpdateAndFlush(db);
+                if (stateid == 1)
+                {
+                    EmployeeBalance.TempBeginTime = model.ApplyBeginTime;
+                    EmployeeBalance.TempEndTime = model.ApplyEndTime;
+                    EmployeeBalance.TempPerson = model.ApplyPerson;
+                    EmployeeBalance.OrganizeId = model.OrganizeId;
+                    EmployeeBalance.UpdateAndFlush(db);
+                }
                 new MsgInfo
                 {
                     AddTime = DateTime.Now,
