@@ -190,6 +190,7 @@ namespace WelveNix.Tests
         public void MyPointShowsCarriedAndUpgradePointsForAutoRecharge()
         {
             long me = Server.NewEmployee(Server.NewOrganize(autoRecharge: true)), plain = Server.NewEmployee(Server.NewOrganize());
+            Server.Insert("EmployeeBalance", "RelId", new { EmployeeInfoId = me, Point = 5m });
             Server.Insert("EmployeeBalance", "RelId", new { EmployeeInfoId = me, Point = 80m });
             var lastMonth = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(-1);
             foreach (long member in new[] { me, plain })

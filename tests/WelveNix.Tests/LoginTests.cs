@@ -67,6 +67,7 @@ namespace WelveNix.Tests
             Assert.Equal(0, (int)r["data"]["AccountType"]);
             Assert.Equal(id, Sql("SELECT \"EmployeeInfoId\" FROM \"OAuthUser\" WHERE \"Openid\"=@p0 AND \"OAuthTypeId\"=1", OpenId(code)));
             Assert.True(JToken.DeepEquals(r["data"], Post("EmployeeInfo/Login?code=" + code)["data"]));
+            Is(Post("EmployeeInfo/Register?mobile=" + mobile + "&vcode=" + vcode + "&code=" + Code()), -1, "验证码错误");
         }
 
         [Fact]
@@ -74,12 +75,13 @@ namespace WelveNix.Tests
         {
             string mobile = NewMobile(), ok = "&code=" + Code();
             NewEmployee(NewOrganize(), 1, mobile);
-            Insert("SMSLog", "SMSLogId", new { Mobile = mobile, Code = "123456", SMSTypeId = 2L, IsSuccess = true, AddTime = DateTime.Now.AddMinutes(-31) });
-            Insert("SMSLog", "SMSLogId", new { Mobile = mobile, Code = "222222", SMSTypeId = 2L, IsSuccess = true, AddTime = DateTime.Now });
             string reg = "EmployeeInfo/Register?mobile=" + mobile + "&vcode=";
-            Is(Post(reg + "654321" + ok), -1, "验证码错误");
+            Insert("SMSLog", "SMSLogId", new { Mobile = mobile, Code = "123456", SMSTypeId = 2L, IsSuccess = true, AddTime = DateTime.Now.AddMinutes(-31) });
             Is(Post(reg + "123456" + ok), -1, "验证码过期");
+            Insert("SMSLog", "SMSLogId", new { Mobile = mobile, Code = "222222", SMSTypeId = 2L, IsSuccess = true, AddTime = DateTime.Now });
             Is(Post(reg + "222222&code=bad.code"), -1, "invalid code");
+            Is(Post(reg + "654321" + ok), -1, "验证码错误");
+            Is(Post(reg + "222222" + ok), -1, "验证码错误");
             Is(Post(reg + ok), -1, "验证码不能为空");
             Is(Post(reg + "222222&code="), -1, "code不能为空");
             Is(Post("EmployeeInfo/Register?mobile=&vcode=1" + ok), -1, "手机号不能为空");

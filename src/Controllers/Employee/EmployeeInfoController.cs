@@ -532,7 +532,7 @@ namespace WelveNix.WebAPI.Controllers.Employee
                 {
                     UserId = parent;
                 }
-                var balance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == UserId).Select(s => s.Point).FirstOrDefault();
+                var balance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == UserId).OrderByDescending(s => s.RelId).Select(s => s.Point).FirstOrDefault();
                 if (balance == null)
                     balance = 0;
                 var isRecharge = (from o in db.OrganizeInfo
@@ -733,9 +733,15 @@ namespace WelveNix.WebAPI.Controllers.Employee
                         hr.msg = "请绑定系统指定的手机号!";
                         return hr;
                     }
-                    var sms = db.SMSLog.OrderByDescending(s => s.SMSLogId).FirstOrDefault(t => t.Mobile == mobile && t.IsSuccess == true && t.SMSTypeId == 2 && t.Code == vcode);
-                    if (sms == null)
+                    //只认最近一次发送的验证码，输错一次即作废，需重新获取
+                    var sms = db.SMSLog.OrderByDescending(s => s.SMSLogId).FirstOrDefault(t => t.Mobile == mobile && t.IsSuccess == true && t.SMSTypeId == 2);
+                    if (sms == null || sms.Code != vcode)
                     {
+                        if (sms != null)
+                        {
+                            sms.Code = null;
+                            sms.UpdateAndFlush(db);
+                        }
                         hr.state = -1;
                         hr.msg = "验证码错误";
                         return hr;
@@ -763,6 +769,9 @@ namespace WelveNix.WebAPI.Controllers.Employee
                     }
                     WXModel wxModel = JsonConvert.DeserializeObject<WXModel>(resdata);
                     string openId = wxModel.openid;
+                    //验证码只能使用一次
+                    sms.Code = null;
+                    sms.UpdateAndFlush(db);
                     var user = WelveNix.DBModel.Employee.EmployeeInfo.SearchOne(new EmployeeInfoSC { LoginName = mobile }, db);
                     if (db.OAuthUser.Count(s => s.EmployeeInfoId == user.EmployeeInfoId && s.Openid == wxModel.openid && s.OAuthTypeId == 1) == 0)
                     {
