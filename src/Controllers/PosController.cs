@@ -156,7 +156,10 @@ namespace WelveNix.WebAPI.Controllers
                 string orgN = "";
                 long userId = long.Parse(userIdS);
                 using (WelveNixDB db = new WelveNixDB())
+                using (var transaction = db.Database.BeginTransaction())
                 {
+                    //锁定该用户的余额行，同一用户的付款依次处理
+                    db.Database.ExecuteSqlCommand("SELECT 1 FROM \"EmployeeBalance\" WHERE \"EmployeeInfoId\" = @p0 FOR UPDATE", userId);
                     #region 判断码是否存在
                     var record = db.CostRecord.Where(w => w.EmployeeInfoId.ToString() == userIdS && w.SignTime.ToString() == time).FirstOrDefault();
                     if (record != null)
@@ -186,7 +189,7 @@ namespace WelveNix.WebAPI.Controllers
                         result.Msg = "该用户点数不可用！";
                         return result;
                     }
-                    var balance = db.EmployeeBalance.Where(w => w.EmployeeInfoId == userInfo.EmployeeInfoId).FirstOrDefault();
+                    var balance = db.EmployeeBalance.Where(w => w.EmployeeInfoId == userInfo.EmployeeInfoId).OrderByDescending(w => w.RelId).FirstOrDefault();
                     if (balance == null)
                     {
                         result.State = -1;
@@ -283,6 +286,7 @@ namespace WelveNix.WebAPI.Controllers
                     msg.MsgTypeId = 4;
                     msg.ToId = userId;
                     msg.CreateAndFlush(db);
+                    transaction.Commit();
                     #endregion
                     #endregion
                 }
@@ -386,15 +390,16 @@ namespace WelveNix.WebAPI.Controllers
             string back = "成功";
             try
             {
-                var socket = new TcpClient(System.Configuration.ConfigurationManager.AppSettings["AudioHost"], 8111);
-                var stream = socket.GetStream();
-                Msg m = new Msg();
-                m.id = id;
-                m.msg = msg;
-                string text = JsonConvert.SerializeObject(m);
-                var writebuffer = Encoding.UTF8.GetBytes("$" + text + "$");
-                stream.Write(writebuffer, 0, writebuffer.Length);
-                stream.Dispose();
+                using (var socket = new TcpClient(System.Configuration.ConfigurationManager.AppSettings["AudioHost"], 8111))
+                using (var stream = socket.GetStream())
+                {
+                    Msg m = new Msg();
+                    m.id = id;
+                    m.msg = msg;
+                    string text = JsonConvert.SerializeObject(m);
+                    var writebuffer = Encoding.UTF8.GetBytes("$" + text + "$");
+                    stream.Write(writebuffer, 0, writebuffer.Length);
+                }
             }
             catch (Exception e)
             {

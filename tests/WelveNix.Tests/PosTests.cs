@@ -64,6 +64,10 @@ namespace WelveNix.Tests
             Is(pay("1", time), -1, "二维码已使用，请刷新");
             Is(pay("1", Ms(-6)), -1, "二维码已过期，请重新尝试！");
             Is(pay("55", Ms()), -1, "扣款失败，余额不足！");
+            var payers = Enumerable.Range(0, 8).Select(i => new Thread(() => pay("51", Ms(-0.01 * i)))).ToList();
+            payers.ForEach(t => t.Start());
+            payers.ForEach(t => t.Join());
+            Assert.Equal(2L, Sql("SELECT count(*) FROM \"CostRecord\" WHERE \"EmployeeInfoId\"=@p0", user));
             Is(Post("Pos/PayPos", new { money = "1", userid = user.ToString(), time = Ms() }), -1, "参数错误！");
             long poor = NewEmployee(NewOrganize()), left = NewEmployee(NewOrganize());
             Is(pay("1", Ms(), poor), -1, "该用户点数不可用！");

@@ -107,7 +107,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                             }
                             if (user.MPOrganizeId.AutoRecharge.Value) {
                                 var thisMonth = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-01 00:00:00"));
-                                var balance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == auth).FirstOrDefault();
+                                var balance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == auth).OrderByDescending(s => s.RelId).FirstOrDefault();
                                 var recharge = db.RechargeRecord.Where(s => s.AddTime > thisMonth && s.PointBalance > 0 && s.EmployeeInfoId == auth).FirstOrDefault();
                                 if (balance != null && recharge != null) {
                                     DateTime nowTime = DateTime.Now;
@@ -229,7 +229,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                                     hr.msg = "余额不足";
                                 }
                             } else {
-                                var balance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == auth).FirstOrDefault();
+                                var balance = db.EmployeeBalance.Where(s => s.EmployeeInfoId == auth).OrderByDescending(s => s.RelId).FirstOrDefault();
                                 if (balance != null) {
                                     DateTime nowTime = DateTime.Now;
                                     var org_point = db.Rel_Org_Point.Where(s => s.OrganizeId == OrganizeId).FirstOrDefault();
@@ -367,10 +367,12 @@ namespace WelveNix.WebAPI.Controllers.Record
                             hr.msg = "网络错误";
                         }
                     } catch (Exception e) {
-                        hr.state = -1;
-                        hr.msg = e.Message;
                         Log4Helper.Error(e + "");
-                        transaction.Rollback();
+                        if (transaction.UnderlyingTransaction.Connection != null) {//已提交的扣款不回滚，仍按成功返回
+                            hr.state = -1;
+                            hr.msg = e.Message;
+                            transaction.Rollback();
+                        }
                     }
                 }
             }
