@@ -39,7 +39,7 @@ namespace WelveNix.Tests
             DateTime today = DateTime.Today, dayEnd = today.AddDays(1).AddSeconds(-1), month = today.AddDays(1 - today.Day);
             long me = Member();
             long day = Item(me, 1, -10, 10), dayDone = Item(me, 1, -10, 10), others = Item(Member(), 1, -10, 10);
-            long week = Item(me, 2, -6, 10), weekDone = Item(me, 2, -6, 10), weekNotDue = Item(me, 2, -2, 10), monthly = Item(me, 3, -40, 40);
+            long week = Item(me, 2, -6, 10), weekDone = Item(me, 2, -6, 10), weekNotDue = Item(me, 2, -2, 10), monthly = Item(me, 3, -40, 40), expired = Item(me, 1, -10, -1), future = Item(me, 1, 1, 10);
             Scan(day, me, false, DateTime.Now);
             Scan(day, me, true, today.AddHours(-1));
             Scan(dayDone, me, true, DateTime.Now);
@@ -52,6 +52,8 @@ namespace WelveNix.Tests
             Assert.Null(End(weekDone));
             Assert.Null(End(weekNotDue));
             Assert.Null(End(others));
+            Assert.Null(End(expired));
+            Assert.Null(End(future));
             Assert.Equal(today >= month.AddMonths(1).AddDays(-2) ? month.AddMonths(1).AddDays(1).AddSeconds(-1) : (DateTime?)null, End(monthly));
         }
 

@@ -120,7 +120,7 @@ namespace WelveNix.WebAPI.Controllers.Inspection
                             }
                         }
                     }
-                    else
+                    else if (item.BeginDate == null || item.EndDate == null || (item.BeginDate < DateTime.Now && DateTime.Now < item.EndDate))
                     {
                         var count = db.InspectionLog.Count(s => s.IsSuccess == true && s.InspectionInfoId == item.InspectionInfoId && s.AddTime > today);
                         if (count == 0)

@@ -85,7 +85,7 @@ namespace WelveNix.WebAPI.Controllers.Inspection
                     model.EmployeeInfoId = EmployeeInfoId;
                     model.InspectionInfoId = InspectionInfoId;
                     model.QRVersion = QRVersion;
-                    model.IsSuccess = true;
+                    model.IsSuccess = QRInfo.QRVersion == QRVersion;
                     model.IP = IP.GetClientIP();
                     if (QRInfo.BeginDate != null && QRInfo.EndDate != null)
                     {
