@@ -81,6 +81,9 @@ namespace WelveNix.Tests
             Assert.Equal(reportPic, (long)Server.Call("GET", "RepairInfo/GetReport/" + id, null, cookie)["data"]["ImgList"].Single()["RepairReportPicId"]);
             Assert.Contains(city, Server.Post("RepairInfo/CityList", null, cookie)["data"].Select(c => (string)c["CityName"]));
             Assert.Equal("请登录!", (string)Server.Call("GET", "RepairInfo/Get/" + id)["msg"]);
+            string stranger = Server.Login(Member());
+            foreach (string path in new[] { "Get/", "GetReport/" })
+                Assert.Equal(JTokenType.Null, Server.Call("GET", "RepairInfo/" + path + id, null, stranger)["data"].Type);
         }
 
         [Fact]

@@ -18,7 +18,8 @@ namespace WelveNix.WebAPI.Controllers.Repair
     {
         public override HandlerResult<RepairInfo> Get(long id)
         {
-            if (GetAuth()==null)
+            long? EmployeeInfoId = GetAuth();
+            if (EmployeeInfoId == null)
             {
                 hr.msg = "请登录!";
                 hr.state = -1;
@@ -28,7 +29,7 @@ namespace WelveNix.WebAPI.Controllers.Repair
             {
 
                 hr.state = 1;
-                hr.data = db.RepairInfo.Where(s=>s.RepairInfoId==id).Select(s => new
+                hr.data = db.RepairInfo.Where(s=>s.RepairInfoId==id && (s.EmployeeInfoId == EmployeeInfoId || s.RepairerId == EmployeeInfoId)).Select(s => new
                 {
                     s.AddTime,
                     s.DefectPosition,
@@ -52,7 +53,8 @@ namespace WelveNix.WebAPI.Controllers.Repair
 
         public HandlerResult<RepairInfo> GetReport(long id)
         {
-            if (GetAuth() == null)
+            long? EmployeeInfoId = GetAuth();
+            if (EmployeeInfoId == null)
             {
                 hr.msg = "请登录!";
                 hr.state = -1;
@@ -62,7 +64,7 @@ namespace WelveNix.WebAPI.Controllers.Repair
             {
 
                 hr.state = 1;
-                hr.data = db.RepairInfo.Where(s => s.RepairInfoId == id).Select(s => new
+                hr.data = db.RepairInfo.Where(s => s.RepairInfoId == id && (s.EmployeeInfoId == EmployeeInfoId || s.RepairerId == EmployeeInfoId)).Select(s => new
                 {
                     s.RepairInfoId,
                     s.RepairReport,
@@ -185,7 +187,7 @@ namespace WelveNix.WebAPI.Controllers.Repair
                 using (var db = new WelveNixDB())
                 {
                     //上传文件名
-                    var imgname = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                    var imgname = DateTime.Now.ToString("yyyyMMddHHmmssfff") + Guid.NewGuid().ToString("N");
 
                     //如果没有文件夹就创建
                     if (!Directory.Exists(serverPath))
@@ -350,7 +352,7 @@ namespace WelveNix.WebAPI.Controllers.Repair
                 using (var db = new WelveNixDB())
                 {
                     //上传文件名
-                    var imgname = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                    var imgname = DateTime.Now.ToString("yyyyMMddHHmmssfff") + Guid.NewGuid().ToString("N");
 
                     //如果没有文件夹就创建
                     if (!Directory.Exists(serverPath))
