@@ -188,7 +188,7 @@ namespace WelveNix.WebAPI
             hash.Add("flash", "swf,flv");
             hash.Add("media", "swf,flv,mp3,wav,wma,wmv,mid,avi,mpg,asf,rm,rmvb");
             hash.Add("video", "flv,mp4");
-            hash.Add("file", "wps,et,dps,doc,docx,xls,xlsx,ppt,htm,html,txt,zip,rar,gz,bz2,pdf");
+            hash.Add("file", "wps,et,dps,doc,docx,xls,xlsx,ppt,txt,zip,rar,gz,bz2,pdf");
             int filesizeLimit = 1024 * 1024 * 100;//默认100M
 
             HttpPostedFile postedFile = null;
@@ -311,6 +311,9 @@ namespace WelveNix.WebAPI
                 string heights = "";
                 for (int i = 0; i < sizeArr.Length - 1; i += 2)
                 {
+                    //任一组尺寸符合即可
+                    bWidthIsOk = true;
+                    bHeightIsOk = true;
                     string wType = sizeArr[i];
                     string hType = sizeArr[i + 1];
 
@@ -339,6 +342,10 @@ namespace WelveNix.WebAPI
                         {
                             bHeightIsOk = true;
                         }
+                    }
+                    if (bWidthIsOk && bHeightIsOk)
+                    {
+                        break;
                     }
                 }
                 if (!bWidthIsOk)
