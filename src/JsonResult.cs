@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using WelveNix.BLL;
 using System.Web;
 
-namespace WelveNix.WebApI
+namespace WelveNix.WebAPI
 {
     [JsonObject(MemberSerialization.OptIn)]
     public class JsonResult

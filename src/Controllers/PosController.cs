@@ -5,7 +5,6 @@ using System.Text;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
 using WelveNix.DBModel;
-using WelveNix.WebApI;
 using System.Data.Entity;
 using WelveNix.DBModel.Settings;
 using WelveNix.DBModel.Employee;
