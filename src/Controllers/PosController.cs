@@ -199,7 +199,7 @@ namespace WelveNix.WebAPI.Controllers
                     decimal payCount = 0;
                     //本月开始时间
                     DateTime lastMonth = Convert.ToDateTime(timeObj.ToString("yyyy-MM-01 00:00:00"));
-                    var recharges = db.RechargeRecord.Where(s => s.EmployeeInfoId == userInfo.EmployeeInfoId && s.PointBalance > 0 && s.AddTime < lastMonth).OrderBy<RechargeRecord, long?>(s => s.RelId).ToArray();
+                    var recharges = db.RechargeRecord.Where(s => s.EmployeeInfoId == userInfo.EmployeeInfoId && s.PointBalance > 0 && s.AddTime < lastMonth).OrderBy(s => s.RelId).ToArray();
                     foreach (var item in recharges)
                     {
                         string tempDate = item.AddTime.Value.ToString("yyyy-MM-01");

@@ -77,7 +77,7 @@ namespace WelveNix.WebAPI.Controllers.Inspection
                     {
                         if (startTime > item.BeginDate && startTime < item.EndDate)
                         {
-                            int Interval = ((DateTime)startTime - (DateTime)item.BeginDate).Days % 7;
+                            int Interval = (startTime - (DateTime)item.BeginDate).Days % 7;
                             if (Interval == 0)
                             {
                                 Interval = 7;

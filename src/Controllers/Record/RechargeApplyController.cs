@@ -183,7 +183,7 @@ namespace WelveNix.WebAPI.Controllers.Record
                     {
                         return hr;
                     }
-                    var ss = dbContext.EmployeeInfo.Where(s => s.OrganizeId == user.OrganizeId && s.EmployeeRoleId == (long)5).ToList();
+                    var ss = dbContext.EmployeeInfo.Where(s => s.OrganizeId == user.OrganizeId && s.EmployeeRoleId == 5).ToList();
                     foreach (var s in ss)
                     {
                         MsgInfo m = new MsgInfo();
