@@ -54,14 +54,8 @@ namespace BraraVik
         /// <returns></returns>
         public string ToJson()
         {
-
-
-            string str = null;
             IsoDateTimeConverter timeFormat = new IsoDateTimeConverter { DateTimeFormat = "yyyy-MM-dd HH:mm:ss" };
-            str = JsonHelper.SerializeToString(list, Formatting.Indented, timeFormat);
-        
-           
-            return str;
+            return JsonHelper.SerializeToString(list, Formatting.Indented, timeFormat);
         }
 
         /// <summary>
@@ -70,8 +64,7 @@ namespace BraraVik
         /// <returns></returns>
         public string ToXml()
         {
-            string str = XMLHelper.SerializeToString(this);
-            return str;
+            return XMLHelper.SerializeToString(this);
         }
 
         private object GetValueFromList(string key)
