@@ -24,10 +24,10 @@ namespace WelveNix.WebAPI
     {
 
         internal HandlerResult<tModel> hr = new HandlerResult<tModel>();
-        Type modeType;
+        Type modelType;
         public BaseWebAPI()
         {
-            modeType = typeof(tModel);
+            modelType = typeof(tModel);
 
         }
 
@@ -95,9 +95,8 @@ namespace WelveNix.WebAPI
                 return ErrorMsg("未登录");
             }
 
-            tModel m = new tModel();
-            var countMethod = modeType.GetMethod("CountAll", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
-            var searchMethod = modeType.GetMethod("SearchAll", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var countMethod = modelType.GetMethod("CountAll", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var searchMethod = modelType.GetMethod("SearchAll", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
             using (var dbContext = new tDB())
             {
                 hr.total = (int)countMethod.Invoke(null, new object[] { sc, dbContext });
@@ -117,7 +116,7 @@ namespace WelveNix.WebAPI
             {
                 return ErrorMsg("未登录");
             }
-            var method = modeType.GetMethod("FindByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var method = modelType.GetMethod("FindByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
 
             using (var dbContext = new tDB())
             {
@@ -135,7 +134,7 @@ namespace WelveNix.WebAPI
             {
                 return ErrorMsg("未登录");
             }
-            var method = modeType.GetMethod("CreateAndFlush", BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var method = modelType.GetMethod("CreateAndFlush", BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
 
             using (var dbContext = new tDB())
             {
@@ -173,7 +172,7 @@ namespace WelveNix.WebAPI
         /// <param name="hr">返回等待返回参数</param>
         /// <param name="model">保存的model</param>
         /// <param name="dbContext">m</param>
-        protected virtual void BeforeUpdate(HttpRequestContext context, HandlerResult<tModel> hr, tModel newModel, tModel oldMode, tDB dbContext)
+        protected virtual void BeforeUpdate(HttpRequestContext context, HandlerResult<tModel> hr, tModel newModel, tModel oldModel, tDB dbContext)
         {
         }
 
@@ -465,8 +464,8 @@ namespace WelveNix.WebAPI
             {
                 return ErrorMsg("未登录");
             }
-            var findMethod = modeType.GetMethod("FindByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
-            var method = modeType.GetMethod("UpdateAndFlush", BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var findMethod = modelType.GetMethod("FindByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+            var method = modelType.GetMethod("UpdateAndFlush", BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy);
 
             using (var dbContext = new tDB())
             {
@@ -507,7 +506,7 @@ namespace WelveNix.WebAPI
                     return hr;
                 }
 
-                var method = modeType.GetMethod("DeleteByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
+                var method = modelType.GetMethod("DeleteByPrimaryKey", BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
                 bool isVerify = false;
                 method.Invoke(null, new object[] { id.ToString(), isVerify, dbContext });
                 dbContext.SaveChanges();
